@@ -65,6 +65,7 @@ namespace AH64.Survivors
 				new[] { GameAssets.Skill("AH64Hellfire", typeof(Idle)), longbow },
 			});
 			bodyPrefab.AddComponent<CanvasGroup>();
+			bodyPrefab.GetComponent<CameraTargetParams>().cameraParams = GameAssets.CameraParams(90);
 			bodyPrefab.AddComponent<AH64HoverController>(); bodyPrefab.AddComponent<AH64AirtimeGauge>(); bodyPrefab.AddComponent<AH64ChinTurret>();
 		}
 		public IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args) { yield break; }

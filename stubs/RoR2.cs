@@ -37,7 +37,7 @@ namespace RoR2
 	public class CharacterBody : MonoBehaviour
 	{
 		public string baseNameToken;
-		public float baseMoveSpeed = 7, baseMaxHealth = 110, baseMaxShield, baseDamage = 12, baseAttackSpeed = 1, baseArmor, baseCrit = 1;
+		public float baseMoveSpeed = 7, baseMaxHealth = 110, baseMaxShield, baseDamage = 12, baseAttackSpeed = 1, baseArmor, baseCrit;
 		public float moveSpeed { get; private set; }
 		public float maxHealth { get; private set; }
 		public float maxShield { get; private set; }
