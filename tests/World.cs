@@ -72,10 +72,10 @@ sealed class Scene : IDisposable
 		enemy.healthComponent.health = 1e6f;
 		return enemy;
 	}
-	/// <summary>A pilot at the origin with a gunner that boards it at stage start.</summary>
-	internal (CharacterBody pilot, CharacterBody gunner) Crew()
+	/// <summary>A pilot with a gunner beside it that boards it at stage start.</summary>
+	internal (CharacterBody pilot, CharacterBody gunner) Crew(float x = 0)
 	{
-		var pilot = Pilot(); var gunner = Gunner(new Vector3(10, 0, 0));
+		var pilot = Pilot(new Vector3(x, 0, 0)); var gunner = Gunner(new Vector3(x + 10, 0, 0));
 		Simulation.Step(2);
 		return (pilot, gunner);
 	}
