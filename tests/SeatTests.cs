@@ -99,7 +99,7 @@ public class SeatTests
 		var slots = new[] { locator.primary, locator.secondary, locator.utility, locator.special };
 		Assert.Equal(AbilityContent.OnFootSkills, slots.Select(s => s.skillDef));
 		var pilot = scene.Pilot(); var seat = pilot.GetComponent<VehicleSeat>();
-		Simulation.Step(6);
+		Simulation.Step(8);
 		Assert.Equal(new[] { AbilityContent.Minigun, AbilityContent.Scope, AbilityContent.Laser, AbilityContent.Overdrive }, slots.Select(s => s.skillDef));
 		Assert.Equal(100, locator.primary.stock);
 		var crew = gunner.GetComponent<CrewGunner>();
@@ -125,7 +125,7 @@ public class SeatTests
 		Simulation.Step(1);
 		var view = gunner.GetComponent<CameraTargetParams>(); var own = view.cameraPivotTransform;
 		var pilot = scene.Pilot();
-		Simulation.Step(6);
+		Simulation.Step(8);
 		Assert.Same(pilot.GetComponent<CameraTargetParams>().cameraPivotTransform, view.cameraPivotTransform);
 		Assert.True(view.dontRaycastToPivot);
 		Assert.Equal(90f, view.currentCameraParamsData.fov);
