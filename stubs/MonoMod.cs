@@ -28,9 +28,14 @@ namespace MonoMod.RuntimeDetour
 		}
 		internal static void Unpatch(MethodBase original, MethodInfo patch)
 			=> harmony.GetMethod("Unpatch", new[] { typeof(MethodBase), typeof(MethodInfo) }).Invoke(instance, new object[] { original, patch });
-		internal static object NewCode(SRE.OpCode opcode, object operand) => Activator.CreateInstance(Code, opcode, operand);
-		internal static SRE.OpCode OpCode(object code) => (SRE.OpCode)Code.GetField("opcode").GetValue(code);
-		internal static object Operand(object code) => Code.GetField("operand").GetValue(code);
+	}
+
+	// An instruction as the transpiler sees it: Harmony copies the fields of the same names, and keeps
+	// the labels and blocks of the instructions it handed in.
+	internal sealed class Transpiled
+	{
+		public SRE.OpCode opcode;
+		public object operand;
 	}
 
 	public sealed class Hook : IDisposable
@@ -100,7 +105,7 @@ namespace MonoMod.RuntimeDetour
 	{
 		static readonly Dictionary<MethodBase, ILContext.Manipulator> manipulators = new Dictionary<MethodBase, ILContext.Manipulator>();
 		readonly MethodBase method;
-		readonly MethodInfo transpiler = typeof(ILHook).GetMethod(nameof(Transpile), BindingFlags.Static | BindingFlags.NonPublic).MakeGenericMethod(Harmony.Code);
+		readonly MethodInfo transpiler = typeof(ILHook).GetMethod(nameof(Transpile), BindingFlags.Static | BindingFlags.NonPublic);
 
 		/// <summary>The manipulator edits the method's instructions; the edited method runs from now on.</summary>
 		public ILHook(MethodBase method, ILContext.Manipulator manipulator)
@@ -109,11 +114,11 @@ namespace MonoMod.RuntimeDetour
 			manipulators[method] = manipulator;
 			Harmony.Patch(method, "transpiler", transpiler);
 		}
-		static IEnumerable<T> Transpile<T>(IEnumerable<T> instructions, MethodBase original)
+		static IEnumerable<Transpiled> Transpile(IEnumerable<Transpiled> instructions, MethodBase original)
 		{
-			var context = new ILContext(instructions.Cast<object>());
+			var context = new ILContext(instructions);
 			manipulators[original](context);
-			return context.Result().Cast<T>().ToList();
+			return context.Result();
 		}
 		public void Dispose()
 		{
@@ -133,11 +138,11 @@ namespace MonoMod.Cil
 		static readonly Dictionary<string, OpCode> cecil = typeof(OpCodes).GetFields().Select(f => (OpCode)f.GetValue(null)).ToDictionary(o => o.Name);
 		static readonly Dictionary<string, SRE.OpCode> runtime = typeof(SRE.OpCodes).GetFields().Select(f => (SRE.OpCode)f.GetValue(null)).ToDictionary(o => o.Name);
 		internal readonly List<Instruction> Instrs = new List<Instruction>();
-		readonly Dictionary<Instruction, object> code = new Dictionary<Instruction, object>();
+		readonly Dictionary<Instruction, Transpiled> code = new Dictionary<Instruction, Transpiled>();
 
-		internal ILContext(IEnumerable<object> instructions)
+		internal ILContext(IEnumerable<Transpiled> instructions)
 		{
-			foreach (var ci in instructions) Add(Instrs.Count, ToCecil(Harmony.OpCode(ci).Name, Harmony.Operand(ci)), ci);
+			foreach (var ci in instructions) Add(Instrs.Count, ToCecil(ci.opcode.Name, ci.operand), ci);
 		}
 		internal static Instruction ToCecil(string opcode, object operand)
 		{
@@ -145,12 +150,12 @@ namespace MonoMod.Cil
 			i.OpCode = cecil[opcode]; i.Operand = operand;
 			return i;
 		}
-		internal void Add(int index, Instruction instruction, object ci)
+		internal void Add(int index, Instruction instruction, Transpiled ci)
 		{
 			Instrs.Insert(index, instruction);
-			code[instruction] = ci ?? Harmony.NewCode(runtime[instruction.OpCode.Name], instruction.Operand);
+			code[instruction] = ci ?? new Transpiled { opcode = runtime[instruction.OpCode.Name], operand = instruction.Operand };
 		}
-		internal IEnumerable<object> Result() => Instrs.Select(i => code[i]);
+		internal List<Transpiled> Result() => Instrs.Select(i => code[i]).ToList();
 	}
 
 	public sealed class ILCursor
@@ -177,9 +182,9 @@ namespace MonoMod.Cil
 		}
 		public ILCursor EmitDelegate<T>(T callback) where T : Delegate
 		{
-			var call = callback.Target == null ? Harmony.NewCode(SRE.OpCodes.Call, callback.Method)
-				: Harmony.Code.GetMethod("CallClosure").MakeGenericMethod(typeof(T)).Invoke(null, new object[] { callback });
-			context.Add(Index++, ILContext.ToCecil("call", Harmony.Operand(call)), call);
+			var operand = callback.Target == null ? callback.Method : Harmony.Code.GetField("operand")
+				.GetValue(Harmony.Code.GetMethod("CallClosure").MakeGenericMethod(typeof(T)).Invoke(null, new object[] { callback }));
+			context.Add(Index++, ILContext.ToCecil("call", operand), null);
 			return this;
 		}
 	}

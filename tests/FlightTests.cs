@@ -8,7 +8,7 @@ using Xunit;
 
 public class FlightTests
 {
-	static bool ClassicAltitude() => (bool)typeof(AH64.AH64Plugin).Assembly.GetType("AH64.Survivors.AH64PlaytestConfig")
+	internal static bool ClassicAltitude() => (bool)typeof(AH64.AH64Plugin).Assembly.GetType("AH64.Survivors.AH64PlaytestConfig")
 		.GetProperty("ClassicAltitude", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
 
 	static T Limited<T>(Func<T> run)

@@ -4,6 +4,7 @@ using AH64Crew;
 using RoR2;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 public class SeatTests
 {

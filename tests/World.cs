@@ -55,7 +55,25 @@ sealed class Scene : IDisposable
 {
 	readonly GameObject stage;
 	readonly List<CharacterMaster> masters = new List<CharacterMaster>();
+	readonly List<GameObject> made = new List<GameObject>();
 	public Scene() { _ = World.Crew; stage = Host.MakeStage(); }
+
+	/// <summary>A live object of the test's own with one component.</summary>
+	internal T Make<T>() where T : Component
+	{
+		var go = new GameObject(typeof(T).Name);
+		made.Add(go);
+		return go.AddComponent<T>();
+	}
+	/// <summary>A crosshair manager whose camera rig follows the body.</summary>
+	internal RoR2.UI.CrosshairManager Crosshair(CharacterBody target)
+	{
+		var rig = Make<CameraRigController>(); rig.target = target.gameObject;
+		var manager = rig.gameObject.AddComponent<RoR2.UI.CrosshairManager>();
+		manager.cameraRigController = rig;
+		return manager;
+	}
+	internal static void Kill(CharacterBody body) => body.healthComponent.TakeDamage(new DamageInfo { damage = 1e6f });
 
 	internal CharacterBody Spawn(string body, Vector3 feet = default, TeamIndex team = TeamIndex.Player, bool player = true)
 	{
@@ -88,6 +106,7 @@ sealed class Scene : IDisposable
 			if (master.GetBody()) Object.Destroy(master.GetBody().gameObject);
 			Object.Destroy(master.gameObject);
 		}
+		foreach (var go in made) Object.Destroy(go);
 		Object.Destroy(stage);
 	}
 }
