@@ -14,15 +14,15 @@ public class SeatTests
 	public void StageStartBoardingRetriesAtAnyDistanceUntilTheGunnerRides()
 	{
 		using var scene = new Scene();
-		var (pilot, first) = scene.Crew();
-		var seat = pilot.GetComponent<VehicleSeat>();
-		Assert.Same(seat, first.currentVehicle);
-		var second = scene.Gunner(new Vector3(500, 0, 0));
+		var seat = scene.Pilot().GetComponent<VehicleSeat>();
+		CallbackCheck<bool, GameObject>.CallbackDelegate refuse = (GameObject passenger, ref bool? result) => result = false;
+		seat.handleVehicleEnterRequestServer.AddCallback(refuse);
+		var gunner = scene.Gunner(new Vector3(500, 0, 0));
 		World.Seconds(1);
-		Assert.False(second.currentVehicle);
-		Interact(first);
-		Simulation.Step(5);
-		Assert.Same(seat, second.currentVehicle);
+		Assert.False(gunner.currentVehicle);
+		seat.handleVehicleEnterRequestServer.RemoveCallback(refuse);
+		Simulation.Step(6);
+		Assert.Same(seat, gunner.currentVehicle);
 	}
 
 	[Fact]
