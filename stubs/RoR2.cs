@@ -192,9 +192,8 @@ namespace RoR2
 
 	public class GlobalEventManager
 	{
-		internal static DamageReport lastReport;
-		/// <summary>The game's server damage event; the stand-in only keeps the last report.</summary>
-		public static void ServerDamageDealt(DamageReport damageReport) => lastReport = damageReport;
+		/// <summary>The game's server damage event; nothing in the stand-in listens to it.</summary>
+		public static void ServerDamageDealt(DamageReport damageReport) { }
 	}
 
 	public class InputBankTest : MonoBehaviour
@@ -459,6 +458,6 @@ namespace RoR2.ContentManagement
 			EntityStateCatalog.availability.MakeAvailable();
 			BodyCatalog.availability.MakeAvailable();
 		}
-		static void Run(IEnumerator steps) { while (steps.MoveNext()) if (steps.Current is IEnumerator inner) Run(inner); }
+		static void Run(IEnumerator steps) { while (steps.MoveNext()) { } }
 	}
 }
