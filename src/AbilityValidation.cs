@@ -73,11 +73,11 @@ namespace AH64Crew
                 // survived into the cataloged prefab.
                 var networkMachines = (EntityStateMachine[])typeof(NetworkStateMachine).GetField("stateMachines", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(gunner.GetComponent<NetworkStateMachine>());
                 Require(networkMachines.Any(m => m.customName == "CrewScope") && networkMachines.Any(m => m.customName == "CrewSupport"), "Networked gunner machines");
-                // Default instances are created only to read their serialized asset fields. If any
+                // Catalog instances are created only to read their configured asset fields. If any
                 // of these is null, the scope or beam has nothing to show.
-                var originalScope = new EntityStates.Railgunner.Scope.ActiveScopeHeavy();
-                var originalLaser = new EntityStates.TitanMonster.FireMegaLaser();
-                var originalCharge = new EntityStates.TitanMonster.ChargeMegaLaser();
+                var originalScope = (EntityStates.Railgunner.Scope.ActiveScopeHeavy)EntityStateCatalog.InstantiateState(typeof(EntityStates.Railgunner.Scope.ActiveScopeHeavy));
+                var originalLaser = (EntityStates.TitanMonster.FireMegaLaser)EntityStateCatalog.InstantiateState(typeof(EntityStates.TitanMonster.FireMegaLaser));
+                var originalCharge = (EntityStates.TitanMonster.ChargeMegaLaser)EntityStateCatalog.InstantiateState(typeof(EntityStates.TitanMonster.ChargeMegaLaser));
                 Require(originalScope.scopeOverlayPrefab && originalScope.cameraParams && originalScope.crosshairOverridePrefab, "Native Railgunner scope assets");
                 Require(originalLaser.laserPrefab && originalLaser.hitEffectPrefab && originalCharge.effectPrefab, "Native Titan beam assets");
                 Require(pilot.GetComponent<VehicleSeat>().targetParams == null, "Independent passenger camera");

@@ -119,7 +119,7 @@ public sealed class GunnerScope : EntityStates.Railgunner.Scope.BaseScopeState
     public override void OnEnter()
     {
         // A throwaway heavy scope state lends its overlay, crosshair and camera settings.
-        EntityStates.Railgunner.Scope.ActiveScopeHeavy source = new();
+        EntityStates.Railgunner.Scope.ActiveScopeHeavy source = (EntityStates.Railgunner.Scope.ActiveScopeHeavy)EntityStateCatalog.InstantiateState(typeof(EntityStates.Railgunner.Scope.ActiveScopeHeavy));
         scopeOverlayPrefab = source.scopeOverlayPrefab;
         crosshairOverridePrefab = source.crosshairOverridePrefab;
         cameraParams = source.cameraParams;
@@ -209,8 +209,8 @@ public sealed class GunnerLaser : BaseSkillState
     public override void OnEnter()
     {
         base.OnEnter();
-        native = new EntityStates.TitanMonster.FireMegaLaser();
-        EntityStates.TitanMonster.ChargeMegaLaser charge = new();
+        native = (EntityStates.TitanMonster.FireMegaLaser)EntityStateCatalog.InstantiateState(typeof(EntityStates.TitanMonster.FireMegaLaser));
+        EntityStates.TitanMonster.ChargeMegaLaser charge = (EntityStates.TitanMonster.ChargeMegaLaser)EntityStateCatalog.InstantiateState(typeof(EntityStates.TitanMonster.ChargeMegaLaser));
         if (charge.effectPrefab)
         {
             visual = UnityEngine.Object.Instantiate(charge.effectPrefab);

@@ -176,7 +176,12 @@ namespace RoR2
 			var pack = new ContentPack();
 			var commando = (SurvivorDef)Find("RoR2/Base/Commando/Commando.asset");
 			pack.bodyPrefabs.Add(new[] { commando.bodyPrefab }); pack.survivorDefs.Add(new[] { commando });
-			pack.entityStateTypes.Add(new[] { typeof(Idle), typeof(GenericCharacterMain), typeof(GenericCharacterVehicleSeated) });
+			pack.entityStateTypes.Add(new[] { typeof(Idle), typeof(GenericCharacterMain), typeof(GenericCharacterVehicleSeated),
+				typeof(EntityStates.Railgunner.Scope.ActiveScopeHeavy), typeof(EntityStates.TitanMonster.ChargeMegaLaser), typeof(EntityStates.TitanMonster.FireMegaLaser) });
+			EntityStateCatalog.configurations[typeof(EntityStates.Railgunner.Scope.ActiveScopeHeavy)] = new Dictionary<string, object>
+				{ ["scopeOverlayPrefab"] = Find("ScopeOverlay"), ["crosshairOverridePrefab"] = Find("ScopeCrosshair"), ["cameraParams"] = Find("ScopeCamera") };
+			EntityStateCatalog.configurations[typeof(EntityStates.TitanMonster.ChargeMegaLaser)] = new Dictionary<string, object> { ["effectPrefab"] = Find("TitanLaserCharge") };
+			EntityStateCatalog.configurations[typeof(EntityStates.TitanMonster.FireMegaLaser)] = new Dictionary<string, object> { ["laserPrefab"] = Find("TitanLaser"), ["hitEffectPrefab"] = Find("TitanLaserHit") };
 			return pack;
 		}
 		internal static GameObject Prefab(string name) => new GameObject(name, false);

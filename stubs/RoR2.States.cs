@@ -120,15 +120,7 @@ namespace EntityStates.Railgunner.Scope
 		}
 	}
 
-	public class ActiveScopeHeavy : BaseScopeState
-	{
-		public ActiveScopeHeavy()
-		{
-			scopeOverlayPrefab = GameAssets.Find("ScopeOverlay") as GameObject;
-			crosshairOverridePrefab = GameAssets.Find("ScopeCrosshair") as GameObject;
-			cameraParams = GameAssets.Find("ScopeCamera") as CharacterCameraParams;
-		}
-	}
+	public class ActiveScopeHeavy : BaseScopeState { }
 }
 
 namespace EntityStates.TitanMonster
@@ -136,13 +128,13 @@ namespace EntityStates.TitanMonster
 	public class ChargeMegaLaser : BaseState
 	{
 		public static string chargeAttackSoundString = "Play_titanboss_shift_charge";
-		public GameObject effectPrefab = GameAssets.Find("TitanLaserCharge") as GameObject;
+		public GameObject effectPrefab;
 	}
 
 	public class FireMegaLaser : BaseState
 	{
 		public static string playAttackSoundString = "Play_titanboss_shift_shoot", playLoopSoundString = "Play_titanboss_R_laser_loop", stopLoopSoundString = "Stop_titanboss_R_laser_loop";
-		public GameObject laserPrefab = GameAssets.Find("TitanLaser") as GameObject, hitEffectPrefab = GameAssets.Find("TitanLaserHit") as GameObject;
+		public GameObject laserPrefab, hitEffectPrefab;
 	}
 }
 

@@ -377,12 +377,17 @@ namespace RoR2
 	{
 		public static readonly ResourceAvailability availability = new ResourceAvailability();
 		static readonly HashSet<Type> registered = new HashSet<Type>();
+		// The game's state configurations: field values that a new state of that type gets.
+		internal static readonly Dictionary<Type, Dictionary<string, object>> configurations = new Dictionary<Type, Dictionary<string, object>>();
 		internal static void Register(IEnumerable<Type> types) => registered.UnionWith(types);
-		/// <summary>Refuses a state type that no content registered.</summary>
+		/// <summary>Refuses a state type that no content registered; applies the type's configuration.</summary>
 		public static EntityState InstantiateState(Type stateType)
 		{
 			if (stateType == null || !registered.Contains(stateType)) throw new ArgumentException("Entity state not registered: " + stateType);
-			return (EntityState)Activator.CreateInstance(stateType);
+			var state = (EntityState)Activator.CreateInstance(stateType);
+			if (configurations.TryGetValue(stateType, out var fields))
+				foreach (var field in fields) stateType.GetField(field.Key).SetValue(state, field.Value);
+			return state;
 		}
 	}
 }

@@ -19,7 +19,7 @@ public class ViewTests
 		Assert.Same(gunner.defaultCrosshairPrefab, manager.crosshairPrefab);
 		Assert.Same(pilot.defaultCrosshairPrefab, pilotView.crosshairPrefab);
 		gunner.inputBank.skill2.down = true; Simulation.Step(2);
-		Assert.Same(new EntityStates.Railgunner.Scope.ActiveScopeHeavy().crosshairOverridePrefab, manager.crosshairPrefab);
+		Assert.Same(((EntityStates.Railgunner.Scope.ActiveScopeHeavy)EntityStateCatalog.InstantiateState(typeof(EntityStates.Railgunner.Scope.ActiveScopeHeavy))).crosshairOverridePrefab, manager.crosshairPrefab);
 		gunner.inputBank.skill2.down = false; gunner.hideCrosshair = true; Simulation.Step(2);
 		Assert.False(manager.showing);
 		gunner.hideCrosshair = false;
