@@ -21,9 +21,9 @@ public sealed class RebuildSkillDef : RoR2.Skills.SkillDef
         // Stock follows the ready buff each frame, not the recharge.
         slot.stock = ready ? 1 : 0;
         int remaining = body ? body.GetBuffCount(PilotRecoveryContent.Countdown) : 0;
-        // The stopwatch shows progress from the countdown stacks: 180 s interval with 60 stacks
-        // left shows 120 s elapsed; no stacks shows zero unless ready.
-        slot.rechargeStopwatch = ready ? 0f : slot.GetFinalRechargeInterval() - (remaining > 0 ? remaining : PilotRecoveryContent.RebuildSeconds);
+        // The stopwatch shows progress from the countdown stacks as a share of the final interval:
+        // 60 of 180 stacks left shows two thirds elapsed; no stacks shows zero unless ready.
+        slot.rechargeStopwatch = ready ? 0f : slot.GetFinalRechargeInterval() * (PilotRecoveryContent.RebuildSeconds - (remaining > 0 ? remaining : PilotRecoveryContent.RebuildSeconds)) / PilotRecoveryContent.RebuildSeconds;
     }
 }
 
