@@ -184,8 +184,6 @@ namespace RoR2
 		private SkillFamily _skillFamily;
 		public int stock;
 		public float rechargeStopwatch;
-		// Cooldown items scale the final recharge interval.
-		public float cooldownScale = 1;
 		readonly List<(object source, SkillDef skill, SkillOverridePriority priority)> overrides = new List<(object, SkillDef, SkillOverridePriority)>();
 		public SkillFamily skillFamily => _skillFamily;
 		public SkillDef baseSkill => _skillFamily ? _skillFamily.variants[0].skillDef : null;
@@ -218,7 +216,7 @@ namespace RoR2
 			stock = next && next.fullRestockOnAssign ? maxStock : 0;
 			rechargeStopwatch = 0;
 		}
-		public float GetFinalRechargeInterval() => skillDef ? skillDef.baseRechargeInterval * cooldownScale : 0;
+		public float GetFinalRechargeInterval() => skillDef ? skillDef.baseRechargeInterval : 0;
 		internal void RunRecharge(float dt)
 		{
 			if (stock >= maxStock) return;

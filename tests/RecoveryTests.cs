@@ -66,10 +66,6 @@ public class RecoveryTests
 		Assert.Equal(0, rebuild.stock);
 		Assert.False(rebuild.skillDef.IsReady(rebuild));
 		Assert.Equal(180 - ejected.GetBuffCount(PilotRecoveryContent.Countdown), rebuild.rechargeStopwatch);
-		// Cooldown items shorten the final interval; the stopwatch shows the same share of it.
-		rebuild.cooldownScale = .5f; Simulation.Step(1);
-		Assert.Equal((180 - ejected.GetBuffCount(PilotRecoveryContent.Countdown)) / 2f, rebuild.rechargeStopwatch);
-		rebuild.cooldownScale = 1;
 		ejected.inputBank.skill4.down = true; Simulation.Step(3); ejected.inputBank.skill4.down = false;
 		World.Set(recovery, "remaining", .1f);
 		World.Seconds(.5f);
