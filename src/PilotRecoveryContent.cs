@@ -61,5 +61,5 @@ internal static class PilotRecoveryContent
     /// Ejected means the body shares the cloned prefab's body index.
     /// </summary>
     internal static bool IsEjected(CharacterBody body)
-        => (bool)body && (bool)EjectedPrefab && body.bodyIndex == EjectedPrefab.GetComponent<CharacterBody>().bodyIndex;
+        => body && EjectedPrefab && body.bodyIndex == EjectedPrefab.GetComponent<CharacterBody>().bodyIndex;
 }
