@@ -57,7 +57,7 @@ namespace AH64Crew
                 Require(ejectedSkills.primary.skillFamily.variants[0].skillDef == AbilityContent.OnFootSkills[0] && ejectedSkills.secondary.skillFamily.variants[0].skillDef == AbilityContent.OnFootSkills[1] && ejectedSkills.utility.skillFamily.variants[0].skillDef == AbilityContent.OnFootSkills[2], "Commando first three skills");
                 // With fullRestockOnAssign off and a 180 s interval, Rebuild starts at zero stock
                 // and waits out the whole cooldown first.
-                Require(ejectedSkills.special.skillFamily.variants[0].skillDef == PilotRecoveryContent.Rebuild && !PilotRecoveryContent.Rebuild.fullRestockOnAssign && PilotRecoveryContent.Rebuild.baseRechargeInterval == 180, "Rebuild starts on 180-second cooldown");
+                Require(ejectedSkills.special.skillFamily.variants[0].skillDef == PilotRecoveryContent.Rebuild && !PilotRecoveryContent.Rebuild.fullRestockOnAssign && PilotRecoveryContent.Rebuild.baseRechargeInterval == PilotRecoveryContent.RebuildSeconds, "Rebuild starts on 180-second cooldown");
                 Require(PilotRecoveryContent.Countdown.buffIndex != BuffIndex.None && PilotRecoveryContent.Ready.buffIndex != BuffIndex.None, "Replicated rebuild timer buffs");
                 Require(EntityStateCatalog.InstantiateState(typeof(RebuildHelicopter)) is RebuildHelicopter, "Network rebuild state registration");
                 Plugin.Log.LogInfo("RECOVERY CHECK PASS: Commando body, three basic skills, gated rebuild skill, timer buffs and network state registered. Gameplay not yet verified.");

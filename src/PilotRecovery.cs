@@ -108,7 +108,7 @@ namespace AH64Crew
 				if (safe.HasValue && gunner && gunner.healthComponent.alive)
 					TeleportHelper.TeleportBody(gunner, safe.Value, true);
 				// Set before the transform so SyncTimer shows the full countdown on the new body.
-				remaining = 180f;
+				remaining = PilotRecoveryContent.RebuildSeconds;
 				master.TransformBody(PilotRecoveryContent.EjectedPrefab.name);
 				CharacterBody ejected = master.GetBody();
 				if (!PilotRecoveryContent.IsEjected(ejected))
