@@ -37,7 +37,7 @@ namespace AH64Crew
                 // families were swapped.
                 Require(AbilityContent.OnFootSkills[i] && AbilityContent.OnFootSkills[i] != skills[i], "Separate on-foot skill " + i);
             }
-            Require(true, "Seat loadout priority");
+            Require(GenericSkill.SkillOverridePriority.Contextual > GenericSkill.SkillOverridePriority.Replacement, "Seat loadout priority");
             Plugin.Log.LogInfo("MENU CHECK PASS: 100-round gunner magazine; native boosted roll and Overdrive buff; 24 rockets with attack-speed reload; four mounted skill families, four generated icons, separate on-foot skills and seat priority.");
         }
 
