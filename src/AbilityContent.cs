@@ -35,10 +35,10 @@ namespace AH64Crew
             // The gunner needs a CrewScope machine so the scope can run alongside the minigun on
             // the Weapon machine, and both seats need CrewSupport for the cooldown skills.
             AddMachine(pilot, "CrewSupport"); AddMachine(gunner, "CrewScope"); AddMachine(gunner, "CrewSupport");
-            var pilotSkills = pilot.GetComponent<SkillLocator>(); var g = gunner.GetComponent<SkillLocator>();
+            var pilotSkills = pilot.GetComponent<SkillLocator>(); var gunnerSkills = gunner.GetComponent<SkillLocator>();
             // Captured before SetFamily replaces the gunner families below; after that,
             // variants[0] is the mounted skill and the on-foot skills would be lost.
-            OnFootSkills = new[] { g.primary, g.secondary, g.utility, g.special }.Select(slot =>
+            OnFootSkills = new[] { gunnerSkills.primary, gunnerSkills.secondary, gunnerSkills.utility, gunnerSkills.special }.Select(slot =>
                     slot.skillFamily.variants[0].skillDef).ToArray();
             // Cloned so the base skill's assets are kept while the copy's state, name and stock
             // change without touching the shared original.
@@ -82,7 +82,7 @@ namespace AH64Crew
             Laser.interruptPriority = InterruptPriority.PrioritySkill;
             Overdrive = Skill<SkillDef, GunnerOverdrive>("CrewAmmoOverdrive", "Ammo Overdrive",
                 "Instantly <style=cIsUtility>refill the minigun magazine</style>. For <style=cIsUtility>6 seconds</style>, gain <style=cIsDamage>+10% damage</style> in addition to <style=cIsDamage>50% faster minigun fire</style>, and consume <style=cIsUtility>no ammunition</style>. Can refill during reload. <style=cSub>Base cooldown: 18 seconds.</style>", "CrewSupport", 18, AbilityIcons.Load("overdrive"));
-            SetFamily(pack, g.primary, Minigun); SetFamily(pack, g.secondary, Scope); SetFamily(pack, g.utility, Laser); SetFamily(pack, g.special, Overdrive);
+            SetFamily(pack, gunnerSkills.primary, Minigun); SetFamily(pack, gunnerSkills.secondary, Scope); SetFamily(pack, gunnerSkills.utility, Laser); SetFamily(pack, gunnerSkills.special, Overdrive);
             // Must run after the gunner families are set, because it reads variants[0] from each
             // gunner slot.
             AbilityValidation.CheckMenu(gunner);

@@ -31,25 +31,25 @@ namespace AH64Crew
         {
             ContentManager.collectContentPackProviders += add => add(this);
             var body = CharacterBase<AH64Survivor>.instance.bodyPrefab;
-            var seat = new GameObject("CrewSeatAnchor").transform;
-            seat.SetParent(body.transform, false);
+            var anchor = new GameObject("CrewSeatAnchor").transform;
+            anchor.SetParent(body.transform, false);
             // The seat anchor sits just above and ahead of the body origin. The passenger is
             // hidden, so this point only drives position smoothing and network transform.
-            seat.localPosition = new Vector3(0f, 1f, 3f);
+            anchor.localPosition = new Vector3(0f, 1f, 3f);
             var exit = new GameObject("CrewExit").transform;
             exit.SetParent(body.transform, false);
             // Exit point is four units to the side, so a leaving gunner lands clear of the
             // helicopter rather than inside it.
             exit.localPosition = new Vector3(4f, 0f, 0f);
-            var v = body.AddComponent<VehicleSeat>();
-            v.seatPosition = seat; v.exitPosition = exit;
-            v.passengerState = new SerializableEntityStateType(typeof(GunnerSeated));
-            v.hidePassenger = true; v.disablePassengerMotor = true; v.disableAllCollidersAndHurtboxes = true;
+            var seat = body.AddComponent<VehicleSeat>();
+            seat.seatPosition = anchor; seat.exitPosition = exit;
+            seat.passengerState = new SerializableEntityStateType(typeof(GunnerSeated));
+            seat.hidePassenger = true; seat.disablePassengerMotor = true; seat.disableAllCollidersAndHurtboxes = true;
             // The passenger's network transform stays on so clients keep tracking the hidden
             // gunner while it rides.
-            v.disableCharacterNetworkTransform = false; v.smoothPassengerPosition = true; v.inheritRotation = false;
-            v.shouldSetIdle = true; v.ejectOnCollision = false;
-            v.enterVehicleContextString = "AH64CREW_BOARD"; v.exitVehicleContextString = "AH64CREW_EXIT";
+            seat.disableCharacterNetworkTransform = false; seat.smoothPassengerPosition = true; seat.inheritRotation = false;
+            seat.shouldSetIdle = true; seat.ejectOnCollision = false;
+            seat.enterVehicleContextString = "AH64CREW_BOARD"; seat.exitVehicleContextString = "AH64CREW_EXIT";
             body.AddComponent<CrewSeat>();
             LanguageAPI.Add("AH64CREW_BOARD", "Board gunner seat");
             LanguageAPI.Add("AH64CREW_EXIT", "Leave gunner seat");
@@ -114,7 +114,7 @@ namespace AH64Crew
         /// </summary>
         internal void SaveAmmo()
         {
-            var s = body.skillLocator; var slots = new[] { s.primary, s.secondary, s.utility, s.special };
+            var locator = body.skillLocator; var slots = new[] { locator.primary, locator.secondary, locator.utility, locator.special };
             savedStock = new int[4]; savedRecharge = new float[4];
             for (var i = 0; i < 4; i++) { savedStock[i] = slots[i].stock; savedRecharge[i] = slots[i].rechargeStopwatch; }
             Scoped = false; OverdriveUntil = 0f;
@@ -124,7 +124,7 @@ namespace AH64Crew
         {
             // Nothing to restore on the first ride of a life, because no exit has saved ammo yet.
             if (savedStock == null) return;
-            var s = body.skillLocator; var slots = new[] { s.primary, s.secondary, s.utility, s.special };
+            var locator = body.skillLocator; var slots = new[] { locator.primary, locator.secondary, locator.utility, locator.special };
             // Stock is clamped to the current max, since maxStock can be lower now than when the
             // ammo was saved.
             for (var i = 0; i < 4; i++) { slots[i].stock = Mathf.Min(savedStock[i], slots[i].maxStock); slots[i].rechargeStopwatch = savedRecharge![i]; }
@@ -255,14 +255,14 @@ namespace AH64Crew
         private void OnExit(GameObject? passenger)
         {
             if (!passenger) return;
-            var linked = passenger!.GetComponent<CrewGunner>();
+            var gunner = passenger!.GetComponent<CrewGunner>();
             // Ammo is saved before the overrides are removed, while the slots still hold the
             // mounted skills.
-            linked?.SaveAmmo();
+            gunner?.SaveAmmo();
             foreach (var machine in passenger.GetComponents<EntityStateMachine>())
                 if (machine.state is GunnerScope || machine.state is GunnerLaser || machine.state is GunnerShot || machine.state is GunnerOverdrive) machine.SetNextStateToMain();
             ApplyLoadout(passenger, false);
-            linked?.PauseBoarding();
+            gunner?.PauseBoarding();
         }
         private void OnDestroy()
         {
